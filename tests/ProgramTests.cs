@@ -41,9 +41,10 @@ namespace FrontAppDeployTool.Tests
         {
             var app = "app" + Guid.NewGuid().ToString("N");
             var folder = Path.Combine(Path.GetTempPath(), app);
-            Directory.CreateDirectory(Path.Combine(folder, "my-lib"));
+            var scriptFile = Path.Combine(folder, "my-lib", "app-main.js");
+            Directory.CreateDirectory(Path.GetDirectoryName(scriptFile));
             File.WriteAllText(Path.Combine(folder, "index.html"), "<html></html>");
-            File.WriteAllText(Path.Combine(folder, "my-lib", "app-main.js"), "var a = 1;");
+            File.WriteAllText(scriptFile, "var a = 1;");
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "notes");
             var html = "melsavel_/" + app + "/index.html";
             var script = "melsavel_/" + app + "/my_lib/app_main.js";
@@ -57,7 +58,7 @@ namespace FrontAppDeployTool.Tests
             Assert.Contains(html + " up to date.", second);
             Assert.Contains(script + " up to date.", second);
 
-            File.WriteAllText(Path.Combine(folder, "my-lib", "app-main.js"), "var a = 2;");
+            File.WriteAllText(scriptFile, "var a = 2;");
             var third = Run("dev", app, "user", "secret", folder);
             Assert.Contains(html + " up to date.", third);
             Assert.Contains(script + " updated!", third);
@@ -66,7 +67,7 @@ namespace FrontAppDeployTool.Tests
             query.Criteria.Conditions.Add(new ConditionExpression("name", ConditionOperator.Equal, script));
             var record = new OrganizationService(CrmConnection.Parse("Server=https://dev.crm.example;")).RetrieveMultiple(query).Entities.Single();
             Assert.Equal(3, record.GetAttributeValue<OptionSetValue>("webresourcetype").Value);
-            Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(Path.Combine(folder, "my-lib", "app-main.js"))), record.GetAttributeValue<string>("publishedcontent"));
+            Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(scriptFile)), record.GetAttributeValue<string>("publishedcontent"));
             Directory.Delete(folder, true);
         }
     }
