@@ -221,11 +221,11 @@ namespace FrontAppDeployTool
         {
             var fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
             // The whole file is buffered in memory; the length is cast to int for the read.
-            var binaryReader = new byte[fileStream.Length];
+            var fileBytes = new byte[fileStream.Length];
 
-            fileStream.Read(binaryReader, 0, (int)fileStream.Length);
+            fileStream.Read(fileBytes, 0, (int)fileStream.Length);
             fileStream.Close();
-            return Convert.ToBase64String(binaryReader, 0, binaryReader.Length);
+            return Convert.ToBase64String(fileBytes, 0, fileBytes.Length);
         }
     }
 }
