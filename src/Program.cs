@@ -102,7 +102,7 @@ namespace FrontAppDeployTool
         private static void UploadApp(IOrganizationService crmService, string folder, string parentPath, string app)
         {
             // Upload files
-            var files = Directory.GetFiles(folder).ToArray();
+            var files = Directory.GetFiles(folder);
 
             foreach (var file in files)
             {
@@ -189,7 +189,7 @@ namespace FrontAppDeployTool
             }
 
             // Upload sub-folders
-            var folders = Directory.GetDirectories(folder).ToArray();
+            var folders = Directory.GetDirectories(folder);
 
             foreach (var fldr in folders)
             {
