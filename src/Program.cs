@@ -147,10 +147,9 @@ namespace FrontAppDeployTool
                         };
 
                         entity.Id = crmService.Create(entity);
-                        fileInCrm = entity;
                         // Publishing happens per resource right after it is created, one request
                         // per file.
-                        PublishWebResource(crmService, fileInCrm.Id);
+                        PublishWebResource(crmService, entity.Id);
 
                         Console.WriteLine(fileNameInCrm + " created!");
                     }
